@@ -19,9 +19,6 @@ namespace GenChecksum
             var fileInfo = new FileInfo(path);
             FileStream fileStream;
             BinaryReader reader;
-            // Length is read before opening; a missing file makes FileInfo.Length throw here,
-            // outside the try blocks, so the exception escapes rather than returning false.
-            long fileLength = fileInfo.Length;
 
             try
             {
@@ -32,6 +29,8 @@ namespace GenChecksum
                 Console.WriteLine(e);
                 return false;
             }
+
+            long fileLength = fileInfo.Length;
 
             try
             {
@@ -87,7 +86,6 @@ namespace GenChecksum
             var fileInfo = new FileInfo(path);
             FileStream fileStream;
             BinaryReader reader;
-            long fileLength = fileInfo.Length;
 
             try
             {
@@ -98,6 +96,8 @@ namespace GenChecksum
                 Console.WriteLine(e);
                 return false;
             }
+
+            long fileLength = fileInfo.Length;
 
             try
             {
