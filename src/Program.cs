@@ -22,7 +22,7 @@ namespace GenChecksum
 
             try
             {
-                fileStream = new FileStream(path, FileMode.Open);
+                fileStream = new FileStream(path, FileMode.Open, FileAccess.Read);
             }
             catch(Exception e)
             {
@@ -89,7 +89,7 @@ namespace GenChecksum
 
             try
             {
-                fileStream = new FileStream(path, FileMode.Open);
+                fileStream = new FileStream(path, FileMode.Open, FileAccess.Read);
             }
             catch(Exception e)
             {
