@@ -172,18 +172,18 @@ namespace GenChecksum
                 v6 = false;
             }
 
-            foreach(string i in allFilesChecksumText)
+            foreach(string line in allFilesChecksumText)
             {
-                if(!i.Contains(" "))
+                if(!line.Contains(" "))
                 {
-                    Console.WriteLine("Invalid line: " + i);
+                    Console.WriteLine("Invalid line: " + line);
                     return 2;
                 }
 
                 // The path is taken after the last space, so paths containing spaces are cut; the
                 // old checksum column is ignored. Slashes become backslashes to build a Windows
                 // path.
-                string fileRelativePath = i.Substring(i.LastIndexOf(' ')).Replace("/", "\\").Trim();
+                string fileRelativePath = line.Substring(line.LastIndexOf(' ')).Replace("/", "\\").Trim();
                 string fileFullPath = swDirPath + "\\" + fileRelativePath;
 
                 if(v6)
