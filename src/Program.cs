@@ -70,7 +70,7 @@ namespace GenChecksum
                 && !path.Contains("IMAGES\\efuse.xml")
                 && !path.Contains("IMAGES\\auth_sv5.auth"))
                 {
-                    checksum += Convert.ToByte(255);
+                    checksum += 0xFF;
                 }
             }
 
