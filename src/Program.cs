@@ -47,10 +47,9 @@ namespace GenChecksum
             {
                 try
                 {
-                    byte data = reader.ReadByte();
                     // ushort addition wraps modulo 65536, so the result is the low 16 bits of the
                     // byte sum; there is no overflow check in the default unchecked context.
-                    checksum += data;
+                    checksum += reader.ReadByte();
                 }
                 catch(EndOfStreamException)
                 {
@@ -115,16 +114,14 @@ namespace GenChecksum
             // + 5 + 6 = 0x0403020C. The sum wraps modulo 2^32.
             for(int i = 0; i < fileLength / 4; i++)
             {
-                uint dword = reader.ReadUInt32();
-                checksum += dword;
+                checksum += reader.ReadUInt32();
             }
 
             while(true)
             {
                 try
                 {
-                    byte data = reader.ReadByte();
-                    checksum += data;
+                    checksum += reader.ReadByte();
                 }
                 catch(EndOfStreamException)
                 {
